@@ -41,7 +41,8 @@ namespace TbtDchInstallerShared
 
             // The parent of the current directory is passed to the script as its working folder.
             var workingDir = System.IO.Path.Combine(Environment.CurrentDirectory, @"..");
-            var cmdStr = @"/C " + TbtDchInstallerConfig.SignFileScriptPath
+            // Mono splits the arguments as a shell does and drops backslashes; on Windows the path is unchanged.
+            var cmdStr = @"/C " + TbtDchInstallerConfig.SignFileScriptPath.Replace('\\', Path.DirectorySeparatorChar)
                        + " " + WrapArgWithQuotesForRunProcess(workingDir)
                        + " " + WrapArgWithQuotesForRunProcess(filepath);
 
