@@ -177,5 +177,18 @@ namespace ThunderboltControlApp
             Models.DriverList.Current.Clear();
             CurrentEx.Exit();
         }
+
+        #region Members of the older pages (MainPage, TopologyPage, ACLPage)
+        public static drivers_api.DeviceInfo HostInfo;
+        public static uint HostSecurity;
+        public static bool EXGPUSupported;
+        public static uint EventQueueUUID;
+        public static bool PortAInterdomainConnected;
+        public static bool PortBInterdomainConnected;
+
+        internal void Log(string message, Verbosity verbosity) => Logger.LogInfo(message);
+
+        internal void AppExit() => ExitGracefully();
+        #endregion
     }
 }

@@ -6,6 +6,7 @@ namespace ThunderboltControlApp
     {
         // Entry for device UI
         public DeviceInformation Device;
+        public bool Matched;
         /// <summary>
         /// Throws if Device was set to null.
         /// </summary>

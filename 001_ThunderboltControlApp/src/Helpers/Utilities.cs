@@ -255,7 +255,7 @@ namespace ThunderboltControlApp.Helpers
         /// </summary>
         /// <param name="arr"></param>
         /// <returns></returns>
-        internal static string ByteArrToStr(byte[] arr)
+        internal static string ByteArrToStr(this byte[] arr)
         {
             // Two hex characters per byte. Bytes are emitted in reverse order, so { 0x01, 0xab }
             // becomes "ab01".

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.Devices.Custom;
-using Windows.Security.Authentication.Identity.Core;
 using System.Threading;
 using System.Text;
 using Windows.Storage;
@@ -314,6 +313,8 @@ namespace ThunderboltControlApp.Models
         {
             return _devInfo;
         }
+
+        public Task<drivers_api.DeviceInfo> GetDeviceInfoAsync() => GetDeviceInfoAsync(false);
 
         public async Task<drivers_api.DeviceInfo> GetDeviceInfoAsync(bool noCache)
         {

@@ -3,6 +3,7 @@ using System;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media.Animation;
+using Windows.UI.Xaml.Navigation;
 
 namespace ThunderboltControlApp.Services
 {
@@ -65,6 +66,15 @@ namespace ThunderboltControlApp.Services
             {
                 _frame.Navigated += Frame_Navigated;
                 _frame.NavigationFailed += Frame_NavigationFailed;
+            }
+        }
+
+        private static void UnregisterFrameEvents()
+        {
+            if (_frame != null)
+            {
+                _frame.Navigated -= Frame_Navigated;
+                _frame.NavigationFailed -= Frame_NavigationFailed;
             }
         }
 

@@ -9,6 +9,7 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
 using Windows.UI.Xaml;
 using drivers_api;
+using Windows.Devices.Custom;
 
 namespace ThunderboltControlApp.Views
 {

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.ComponentModel;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
-using Microsoft.Toolkit.Uwp.UI.Controls;
-using Windows.UI.Xaml.Shapes;
 using Windows.UI.Xaml.Media;
 using Windows.Storage;
 using Windows.Foundation;

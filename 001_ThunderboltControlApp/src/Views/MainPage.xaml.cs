@@ -257,7 +257,7 @@ namespace ThunderboltControlApp.Views
                         continue;
                     }
                     App.CurrentEx.Log("User choice: " + AD.SelectedIndex, App.Verbosity.High);
-                    pcieDeviceEndPointApprovePortA.m_ConnectionID = (uint)AD.ConnectionId;
+                    pcieDeviceEndPointApprovePortA.m_ConnectionID = AD.ConnectionId;
                     pcieDeviceEndPointApprovePortA.m_routeString = AD.RouteString;
                     pcieDeviceEndPointApprovePortA.m_uniqueID = AD.UniqueID;
                     pcieDeviceEndPointApprovePortA.m_approvalType = AD.ApproveType;
@@ -279,7 +279,7 @@ namespace ThunderboltControlApp.Views
                         continue;
                     }
                     App.CurrentEx.Log("User choice: " + AD.SelectedIndex, App.Verbosity.High);
-                    pcieDeviceEndPointApprovePortB.m_ConnectionID = (uint)AD.ConnectionId;
+                    pcieDeviceEndPointApprovePortB.m_ConnectionID = AD.ConnectionId;
                     pcieDeviceEndPointApprovePortB.m_routeString = AD.RouteString;
                     pcieDeviceEndPointApprovePortB.m_uniqueID = AD.UniqueID;
                     pcieDeviceEndPointApprovePortB.m_approvalType = AD.ApproveType;
@@ -345,7 +345,7 @@ namespace ThunderboltControlApp.Views
             foreach (drivers_api.EndPointInfo endPoint in topologyInfo.m_endPoints)
             {
                 ApproveDeviceInfo AD = new ApproveDeviceInfo();
-                AD.ConnectionId = (uint)endPoint.m_ConnectionID;
+                AD.ConnectionId = endPoint.m_ConnectionID;
                 AD.DeviceName = endPoint.m_vendorName + ", " + endPoint.m_modelName;
                 AD.SetState(endPoint.m_state);
                 AD.UniqueID = endPoint.m_uniqueID.AsBuffer().ToArray();

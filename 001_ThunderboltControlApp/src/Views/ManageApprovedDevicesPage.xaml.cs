@@ -16,7 +16,7 @@ namespace ThunderboltControlApp.Views
             // Must precede creating the view model so the x:Bind targets exist.
             InitializeComponent();
             ViewModel = new ManageApprovedDevicesViewModel(
-                requestApprovedDevicesPageNav: () =>
+                approvalIsRequiredCallback: () =>
             {
                 // The callback may be invoked off the UI thread, so navigation is marshalled onto
                 // this page's dispatcher; the returned operation is discarded deliberately.

@@ -7,8 +7,6 @@ using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Navigation;
-using Microsoft.Xaml.Interactions.Core;
-using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Media.Animation;
 using ThunderboltControlApp.Views;
 

@@ -246,6 +246,10 @@ namespace drivers_api
         public uint m_reserved4;
         public string m_reservedStr1;
         public string m_reservedStr2;
+        /// <summary>
+        /// Bit mask of the enabled ports; not part of this data version, so the communicators fill it.
+        /// </summary>
+        public uint m_enabledPorts;
 
         /// <summary>
         /// Must equal the data version the driver writes for this payload, or Deserialize rejects
@@ -347,7 +351,9 @@ namespace drivers_api
             Tunneled,
             Rejected,
             UpdatingFirmware,
-            Error
+            Error,
+            ConnectedDPOnly,
+            Disconnected
         }
 
         public EndPointInfo() : base( VERSION )
@@ -647,7 +653,8 @@ namespace drivers_api
             InterDomainDisconnected,
             FirmwareUpdateComplete,
             DeviceSecurityLevelMismatch,
-            DeviceSL2ChallengeFailed
+            DeviceSL2ChallengeFailed,
+            DriverAboutToRemove
         }
 
         public DriverEvent() : base( VERSION )

@@ -1,0 +1,18 @@
+// Stand-in of Windows.Data.Xml.Dom.XmlDocument (a toast's content), over System.Xml.
+namespace Windows.Data.Xml.Dom
+{
+    public sealed class XmlDocument
+    {
+        internal global::System.Xml.XmlDocument Document { get; } = new global::System.Xml.XmlDocument();
+
+        public void LoadXml(string xml)
+        {
+            Document.LoadXml(xml);
+        }
+
+        public string GetXml()
+        {
+            return Document.OuterXml;
+        }
+    }
+}
