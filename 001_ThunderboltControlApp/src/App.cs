@@ -37,7 +37,7 @@ namespace ThunderboltControlApp
             _activationService = new Lazy<ActivationService>(_CreateActivationService);
         }
 
-        protected sealed override void OnBackgroundActivated(BackgroundActivatedEventArgs args)
+        protected sealed override async void OnBackgroundActivated(BackgroundActivatedEventArgs args)
         {
             Logger.LogInfo("OnBackgroundActivated.");
             base.OnBackgroundActivated(args);
@@ -51,6 +51,10 @@ namespace ThunderboltControlApp
                 args.TaskInstance.Canceled += OnTaskCanceled;
                 Connection = details.AppServiceConnection;
                 Connection.RequestReceived += OnRequestReceived;
+            }
+            else
+            {
+                await ActivationService.ActivateAsync(args);
             }
         }
 

@@ -64,7 +64,7 @@ namespace ThunderboltControl.Tests.App
             {
                 ThunderboltControllers.PlugController(controller);
             }
-            await Until(() => controllers.All(c => DriverList.Current.Drivers.Any(d => d.Id == c.Id)), "drivers of the plugged controllers");
+            await Until(() => controllers.All(c => DriverList.Current.Drivers.ToArray().Any(d => d.Id == c.Id)), "drivers of the plugged controllers");
         }
 
         public static ControllerModel Controller(string instance, string apiVersion = "7.5", uint securityLevel = 1, uint ports = 2, bool safeMode = false, uint flags = 0)

@@ -22,7 +22,7 @@ namespace ThunderboltControl.Tests.App
                 case "driver-fails":
                     var controller = AppFixture.Controller("driver-fails");
                     AppFixture.PlugOnlyAsync(controller).Wait();
-                    AppFixture.Until(() => ThunderboltControllers.CountEventQueues(controller.Id) > 0, "an event queue").Wait();
+                    AppFixture.Until(() => ThunderboltControllers.CountPendingWaits(controller.Id) > 0, "a pending wait for events").Wait();
                     ThunderboltControllers.FailDriver(controller.Id);
                     break;
             }

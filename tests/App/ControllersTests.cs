@@ -22,13 +22,13 @@ namespace ThunderboltControl.Tests.App
             var otherMajor = AppFixture.Controller("api-8-5", apiVersion: "8.5");
             await AppFixture.PlugOnlyAsync(newer, older, otherMajor);
 
-            IDriverCommunicator Driver(ControllerModel c) => DriverList.Current.Drivers.Single(d => d.Id == c.Id);
+            IDriverCommunicator Driver(ControllerModel c) => DriverList.Current.Drivers.ToArray().Single(d => d.Id == c.Id);
             Assert.IsType<DriverCommunicator_7_5>(Driver(newer));
             Assert.IsType<DriverCommunicator_7_1>(Driver(older));
             Assert.IsType<DriverCommunicator_7_1>(Driver(otherMajor));
 
             ThunderboltControllers.UnplugController(older.Id);
-            await AppFixture.Until(() => DriverList.Current.Drivers.All(d => d.Id != older.Id), "the unplugged controller's driver gone");
+            await AppFixture.Until(() => DriverList.Current.Drivers.ToArray().All(d => d.Id != older.Id), "the unplugged controller's driver gone");
             Assert.Equal(2, DriverList.Current.Drivers.Count);
         }
 

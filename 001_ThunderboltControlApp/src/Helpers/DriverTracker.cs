@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ThunderboltControlApp.Models;
 
@@ -10,12 +11,14 @@ namespace ThunderboltControlApp.Helpers
     /// <summary>
     /// Follows DriverList for one tracking object: each driver there now or added later gets the
     /// object's listeners, its OnDriverAddedAsync and a running monitor; each removed driver loses
-    /// the listeners, gets OnDriverRemovedAsync and its monitor is stopped.
+    /// the listeners, gets OnDriverRemovedAsync and its monitor is stopped. Additions and removals
+    /// run one at a time, so a driver removed while it is being added leaves nothing behind.
     /// </summary>
     internal sealed class DriverTracker
     {
         readonly IEntityTrackingDriver _tracking;
         readonly List<IDriverCommunicator> _trackedDrivers = new List<IDriverCommunicator>();
+        readonly SemaphoreSlim _changesGuard = new SemaphoreSlim(1, 1);
 
         public DriverTracker(IEntityTrackingDriver tracking)
         {
@@ -26,7 +29,7 @@ namespace ThunderboltControlApp.Helpers
         {
             Logger.LogInfo("Start tracking drivers");
             DriverList.Current.Changed += _OnDriversChanged;
-            await _AddDriversAsync(DriverList.Current.Drivers.ToList());
+            await _OneAtATimeAsync(() => _AddDriversAsync(DriverList.Current.Drivers.ToList()));
         }
 
         /// <summary>
@@ -50,16 +53,29 @@ namespace ThunderboltControlApp.Helpers
             {
                 if (e.Action == NotifyCollectionChangedAction.Add)
                 {
-                    await _AddDriversAsync(e.NewItems.Cast<IDriverCommunicator>().ToList());
+                    await _OneAtATimeAsync(() => _AddDriversAsync(e.NewItems.Cast<IDriverCommunicator>().ToList()));
                 }
                 else if (e.Action == NotifyCollectionChangedAction.Remove)
                 {
-                    await _RemoveDriversAsync(e.OldItems.Cast<IDriverCommunicator>().ToList());
+                    await _OneAtATimeAsync(() => _RemoveDriversAsync(e.OldItems.Cast<IDriverCommunicator>().ToList()));
                 }
             }
             catch (Exception ex)
             {
                 Logger.LogErr("Failed to follow a change of the drivers list: " + ex.Message);
+            }
+        }
+
+        async Task _OneAtATimeAsync(Func<Task> change)
+        {
+            await _changesGuard.WaitAsync();
+            try
+            {
+                await change();
+            }
+            finally
+            {
+                _changesGuard.Release();
             }
         }
 

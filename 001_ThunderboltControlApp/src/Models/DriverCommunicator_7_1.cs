@@ -20,10 +20,14 @@ namespace ThunderboltControlApp.Models
         private ControllerData _controllerData;
         private CustomDevice _dev;
         /// <summary>
-        /// Zero means no event queue is held; the monitor counts as started only while this is
-        /// non-zero.
+        /// Zero means no event queue is held.
         /// </summary>
         private uint _EventQueueUUID;
+        /// <summary>
+        /// 1 from the moment a start claims the monitor until its queue is released (or the acquire
+        /// fails), so pages starting it at once acquire one queue and run one loop.
+        /// </summary>
+        private int _monitorClaimed;
         private drivers_api.DeviceInfo _devInfo = null;
         private CancellationTokenSource _CancelSource = new CancellationTokenSource();
         /// <summary>
@@ -146,8 +150,8 @@ namespace ThunderboltControlApp.Models
             await Utilities.CallIoctlDriverApiWriteAsync(_dev, drivers_api.IoctlDefs.RemoveApprovedConnectionIoctl, connection);
         }
         /// <summary>
-        /// Does nothing more if a queue is already held. The queue is acquired before the loop
-        /// starts, so an acquire failure is logged here and no loop runs.
+        /// Does nothing more if another start already claimed the monitor. The queue is acquired
+        /// before the loop starts, so an acquire failure is logged here and no loop runs.
         /// </summary>
         public async Task StartDriverMonitorAsync()
         {
@@ -158,7 +162,7 @@ namespace ThunderboltControlApp.Models
                 ApproveDeviceRequired?.Invoke(this, null);
             }
 
-            if (_IsMonitorAlreadyStarted())
+            if (Interlocked.Exchange(ref _monitorClaimed, 1) == 1)
             {
                 Logger.LogInfo("Starting already started driver monitor for driver with id " + Id);
                 return;
@@ -193,6 +197,7 @@ namespace ThunderboltControlApp.Models
             catch (Exception ex)
             {
                 Logger.LogErr("InterruptMessageWorker Error: " + ex.Message);
+                _monitorClaimed = 0;
             }
         }
 
@@ -294,6 +299,7 @@ namespace ThunderboltControlApp.Models
                     uniqueId = _EventQueueUUID
                 };
                 _EventQueueUUID = 0;
+                _monitorClaimed = 0;
 
                 try
                 {

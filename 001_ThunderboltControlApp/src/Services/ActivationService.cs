@@ -43,6 +43,7 @@ namespace ThunderboltControlApp.Services
             {
                 // Create a Shell or Frame to act as the navigation context
                 Window.Current.Content = _shell?.Value ?? new Frame();
+                Singleton<BackgroundTaskService>.Instance.RegisterBackgroundTasks();
 
                 // Rethrowing turns any navigation failure into an unhandled exception.
                 NavigationService.NavigationFailed += (sender, e) =>
@@ -92,6 +93,7 @@ namespace ThunderboltControlApp.Services
         {
             yield return Singleton<ToastNotificationsService>.Instance;
             yield return Singleton<SuspendAndResumeService>.Instance;
+            yield return Singleton<BackgroundTaskService>.Instance;
             yield break;
         }
 

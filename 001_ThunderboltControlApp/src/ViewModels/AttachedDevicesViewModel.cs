@@ -184,6 +184,7 @@ namespace ThunderboltControlApp.ViewModels
                 if(tp.SelectedDevice != null)
                 {
                     Logger.LogInfo($"Device {tp.SelectedDevice.DeviceName} is already selected, no need to select from code.");
+                    SelectedDevice = tp.SelectedDevice;
                     return;
                 }
             }

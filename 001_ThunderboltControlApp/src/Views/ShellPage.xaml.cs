@@ -21,6 +21,7 @@ namespace ThunderboltControlApp.Views
 
         public ShellPage()
         {
+            Helpers.Logger.LogInfo("constructor");
             InitializeComponent();
             HideNavViewBackButton();
             // Runs after InitializeComponent, so shellFrame and navigationView already exist when

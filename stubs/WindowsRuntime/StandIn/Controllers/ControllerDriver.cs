@@ -114,6 +114,7 @@ namespace Windows.StandIn.Controllers
         internal bool Failed { get; private set; }
         internal bool RefuseRemovals { get; set; }
         internal int QueueCount => _queues.Count;
+        internal int PendingWaits => _queues.Values.Sum(q => q.Waiters.Count);
 
         private static object Sync => ThunderboltControllers.Sync;
 

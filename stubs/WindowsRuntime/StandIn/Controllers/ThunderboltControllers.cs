@@ -32,6 +32,7 @@
 //   RefuseRemovals(id, refuse)                  RemoveApprovedConnection fails (access denied)
 //   GetController(id)                           a copy of its state: end points, approved list, ...
 //   CountEventQueues(id)                        how many event queues the app holds on it
+//   CountPendingWaits(id)                       how many waits for events are pending on it
 //   PluggedControllerIds, MakeControllerId(...)
 using System;
 using System.Collections.Generic;
@@ -157,6 +158,15 @@ namespace Windows.StandIn.Controllers
             {
                 _EnsureLoaded();
                 return _Get(controllerId).QueueCount;
+            }
+        }
+
+        public static int CountPendingWaits(string controllerId)
+        {
+            lock (Sync)
+            {
+                _EnsureLoaded();
+                return _Get(controllerId).PendingWaits;
             }
         }
 
