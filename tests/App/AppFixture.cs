@@ -67,6 +67,13 @@ namespace ThunderboltControl.Tests.App
             await Until(() => controllers.All(c => DriverList.Current.Drivers.ToArray().Any(d => d.Id == c.Id)), "drivers of the plugged controllers");
         }
 
+        /// <summary>Waits until the app's monitor waits for the controller's events: events raised
+        /// before then are flushed with the new event queue.</summary>
+        public static Task UntilListeningAsync(string controllerId)
+        {
+            return Until(() => ThunderboltControllers.CountPendingWaits(controllerId) > 0, "the app waiting for the controller's events");
+        }
+
         public static ControllerModel Controller(string instance, string apiVersion = "7.5", uint securityLevel = 1, uint ports = 2, bool safeMode = false, uint flags = 0)
         {
             return new ControllerModel

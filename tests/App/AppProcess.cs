@@ -22,7 +22,7 @@ namespace ThunderboltControl.Tests.App
                 case "driver-fails":
                     var controller = AppFixture.Controller("driver-fails");
                     AppFixture.PlugOnlyAsync(controller).Wait();
-                    AppFixture.Until(() => ThunderboltControllers.CountPendingWaits(controller.Id) > 0, "a pending wait for events").Wait();
+                    AppFixture.UntilListeningAsync(controller.Id).Wait();
                     ThunderboltControllers.FailDriver(controller.Id);
                     break;
             }

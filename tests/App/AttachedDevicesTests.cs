@@ -90,6 +90,7 @@ namespace ThunderboltControl.Tests.App
                 var port = vm.TopologyPorts.Single(p => p.Devices.Count == 2);
                 return port.SelectedDevice = port.Devices[1];
             });
+            await AppFixture.UntilListeningAsync(first.Id);
             ThunderboltControllers.PlugEndPoint(first.Id, AppFixture.Device(9, EndPointState.Tunneled, 0, 3));
             await AppFixture.Until(() => vm.TopologyPorts.Any(p => p.Devices.Any(d => d.VendorName == "Vendor9")) && vm.SelectedDevice != null, "the refresh");
             Assert.Same(chosen, await AppFixture.OnUi(() => vm.SelectedDevice));

@@ -21,7 +21,7 @@ namespace ThunderboltControl.Tests.App
             var controller = AppFixture.Controller("events-approval");
             await AppFixture.PlugOnlyAsync(controller);
             await AppFixture.NavigateAsync<AttachedDevicesPage>();
-            await AppFixture.Until(() => ThunderboltControllers.CountEventQueues(controller.Id) > 0, "the event queue");
+            await AppFixture.UntilListeningAsync(controller.Id);
 
             ThunderboltControllers.PlugEndPoint(controller.Id, AppFixture.Device(21, EndPointState.Tunneled, 0, 1));
             await AppFixture.Until(() => NavigationService.Frame.Content is ApproveDevicesPage, "the approval screen");

@@ -21,6 +21,7 @@ namespace ThunderboltControl.Tests.App
             Assert.Equal(new[] { ("Vendor31", "Model31", "Yes"), ("Vendor32", "Model32", "No") },
                 await AppFixture.OnUi(() => vm.ACLDevices.Select(d => (d.VendorName, d.ModelName, d.IsAttachedMsg)).ToList()));
             // Plugging the second one in refreshes its flag; the entry is not repeated.
+            await AppFixture.UntilListeningAsync(controller.Id);
             ThunderboltControllers.PlugEndPoint(controller.Id, AppFixture.Device(32, EndPointState.Tunneled, 0, 3));
             await AppFixture.Until(() => vm.ACLDevices.Count == 2 && vm.ACLDevices[1].IsAttachedMsg == "Yes", "the refreshed flag");
 
