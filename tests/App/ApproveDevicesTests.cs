@@ -20,21 +20,27 @@ namespace ThunderboltControl.Tests.App
             controller.EndPoints.Add(AppFixture.Device(11, EndPointState.WaitingForUserApproval, 0, 1));
             controller.EndPoints.Add(AppFixture.Device(12, EndPointState.UpstreamNotTunneled, 0, 1, 1));
             controller.EndPoints.Add(AppFixture.Device(13, EndPointState.Tunneled, 0, 3));
+            controller.EndPoints.Add(AppFixture.Device(14, EndPointState.Connected, 0, 3, 1));
+            controller.EndPoints.Add(AppFixture.Device(15, EndPointState.Connected, 0, 3, 1, 1));
             controller.ApprovedList.Add(new ApprovedDeviceModel { UniqueId = controller.EndPoints[2].UniqueId, VendorName = "Vendor13", ModelName = "Model13" });
             await AppFixture.PlugOnlyAsync(controller);
             var vm = (await AppFixture.NavigateAsync<ApproveDevicesPage>()).ViewModel;
-            await AppFixture.Until(() => vm.TopologyPorts.Sum(p => p.Devices.Count) == 3, "the three devices");
+            await AppFixture.Until(() => vm.TopologyPorts.Sum(p => p.Devices.Count) == 5, "the five devices");
 
             var devices = await AppFixture.OnUi(() => vm.TopologyPorts.SelectMany(p => p.Devices).ToList());
-            Assert.Equal(new[] { (2, ""), (2, ""), (1, "Approved") }, devices.Select(d => (d.SelectedIndex, d.DeviceInACL)));
+            Assert.Equal(new[] { (2, ""), (2, ""), (1, "Approved"), (0, ""), (0, "") }, devices.Select(d => (d.SelectedIndex, d.DeviceInACL)));
             await AppFixture.OnUi(() => devices[0].SelectedIndex = 1);
             await AppFixture.OnUi(() => devices[1].SelectedIndex = 0);
+            // Rejecting a device drops the choice made behind it.
+            await AppFixture.OnUi(() => devices[4].SelectedIndex = 1);
+            await AppFixture.OnUi(() => devices[3].SelectedIndex = 2);
             await AppFixture.OnUi(() => { vm.ApproveDevicesCommand.Execute(null); return true; });
 
             await Host.Exited.WaitAsync(TimeSpan.FromSeconds(15));
             Assert.True(Host.ExitRequested);
             var state = ThunderboltControllers.GetController(controller.Id);
-            Assert.All(state.EndPoints, e => Assert.Equal(EndPointState.Tunneled, e.State));
+            Assert.Equal(new[] { EndPointState.Tunneled, EndPointState.Tunneled, EndPointState.Tunneled, EndPointState.Rejected, EndPointState.Connected },
+                state.EndPoints.Select(e => e.State));
             Assert.Equal(new[] { "Vendor13", "Vendor11" }, state.ApprovedList.Select(a => a.VendorName));
         }
     }
@@ -55,6 +61,14 @@ namespace ThunderboltControl.Tests.App
             Assert.True(await AppFixture.OnUi(() => child.ChoiceEnabled));
             await AppFixture.OnUi(() => parent.SelectedIndex = 2);
             Assert.False(await AppFixture.OnUi(() => child.ChoiceEnabled));
+
+            // The parent is found by its route string whatever the order the driver lists the
+            // devices in: a device listed before its parent, or beside a rejected sibling.
+            var outOfOrder = await _ShowAsync(AppFixture.Controller("approve-order"),
+                AppFixture.Device(25, EndPointState.WaitingForUserApproval, 0, 3, 3),
+                AppFixture.Device(26, EndPointState.Tunneled, 0, 3),
+                AppFixture.Device(27, EndPointState.Connected, 0, 3, 1));
+            Assert.Equal(new[] { true, true, true }, await AppFixture.OnUi(() => outOfOrder.TopologyPorts[1].Devices.Select(d => d.ChoiceEnabled).ToArray()));
         }
 
         [Fact]

@@ -30,6 +30,14 @@ namespace ThunderboltControl.Tests.App
             ThunderboltControllers.UnplugController(older.Id);
             await AppFixture.Until(() => DriverList.Current.Drivers.ToArray().All(d => d.Id != older.Id), "the unplugged controller's driver gone");
             Assert.Equal(2, DriverList.Current.Drivers.Count);
+
+            // A controller unplugged before the app could open it leaves no driver, and the app goes on.
+            var goneAtOnce = AppFixture.Controller("gone-at-once");
+            ThunderboltControllers.PlugController(goneAtOnce);
+            ThunderboltControllers.UnplugController(goneAtOnce.Id);
+            ThunderboltControllers.PlugController(older);
+            await AppFixture.Until(() => DriverList.Current.Drivers.ToArray().Any(d => d.Id == older.Id), "the replugged controller's driver");
+            Assert.DoesNotContain(DriverList.Current.Drivers.ToArray(), d => d.Id == goneAtOnce.Id);
         }
 
         [Fact]

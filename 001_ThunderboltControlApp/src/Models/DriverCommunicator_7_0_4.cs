@@ -272,13 +272,15 @@ namespace ThunderboltControlApp.Models
                 // The token source is replaced before acquiring the queue because the acquire
                 // IOCTL uses its token.
                 _CancelSource = new CancellationTokenSource();
+                var cancelSource = _CancelSource;
                 await _AcquireEventQueueAsync();
 
                 // The work item is not awaited, so this method returns once the queue is acquired;
-                // the loop runs until cancellation and then clears the token source.
+                // the loop runs until its own token source is cancelled, then clears the token
+                // source unless a later start has replaced it.
                 Windows.System.Threading.ThreadPool.RunAsync(async (Windows.Foundation.IAsyncAction workItem) =>
                 {
-                    while (!_CancelSource.IsCancellationRequested)
+                    while (!cancelSource.IsCancellationRequested)
                     {
                         Logger.LogInfo("Waiting for Event for driver " + Id);
                         drivers_api.DriverEvent evnt = await _WaitForEventAsync();
@@ -294,7 +296,7 @@ namespace ThunderboltControlApp.Models
                         }
                     }
 
-                    _CancelSource = null;
+                    Interlocked.CompareExchange(ref _CancelSource, null, cancelSource);
                     return;
                 });
             }
@@ -392,6 +394,8 @@ namespace ThunderboltControlApp.Models
             catch (Exception e)
             {
                 Logger.LogErr("Error Acquiring event queue: " + e.Message);
+                // A queue acquired before the failure is released, so a later start acquires again.
+                await _ReleaseEventQueueAsync();
                 throw e;
             }
         }
@@ -580,10 +584,10 @@ namespace ThunderboltControlApp.Models
         {
             StringBuilder retDeviceId = new StringBuilder("");
 
-            if (Id.Contains("REV_"))
+            if (Id.IndexOf("REV_", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                /* Skip the "REV_" part */
-                for (int i = Id.IndexOf("REV_") + 7; i < Id.Length && Id[i] != '#'; i++)
+                /* Skip the "REV_xxxx#" part */
+                for (int i = Id.IndexOf('#', Id.IndexOf("REV_", StringComparison.OrdinalIgnoreCase)) + 1; i < Id.Length && Id[i] != '#'; i++)
                 {
                     retDeviceId.Append(Id[i]);
                 }

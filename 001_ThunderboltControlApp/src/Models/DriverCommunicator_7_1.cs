@@ -172,11 +172,12 @@ namespace ThunderboltControlApp.Models
                 Logger.LogInfo("Started driver monitor for " + Id);
                 // A fresh source is needed because a previous stop cancelled the old one.
                 _CancelSource = new CancellationTokenSource();
+                var cancelSource = _CancelSource;
                 await _AcquireEventQueueAsync();
                 // Not awaited: the loop runs until cancellation while this method returns.
                 Windows.System.Threading.ThreadPool.RunAsync(async (workItem) =>
                 {
-                    while (!_CancelSource.IsCancellationRequested)
+                    while (!cancelSource.IsCancellationRequested)
                     {
                         Logger.LogInfo("Waiting for Event for driver " + Id);
                         var driverEvent = await _WaitForEventAsync();
@@ -189,9 +190,10 @@ namespace ThunderboltControlApp.Models
                         }
                         _HandleDriverEventAsync(driverEvent);
                     }
-                    // Reached after cancellation; the release path uses a null-conditional Cancel
+                    // Reached after cancellation of this loop's own source, which is cleared unless
+                    // a later start replaced it; the release path uses a null-conditional Cancel
                     // for this reason.
-                    _CancelSource = null;
+                    Interlocked.CompareExchange(ref _CancelSource, null, cancelSource);
                 });
             }
             catch (Exception ex)
@@ -273,6 +275,8 @@ namespace ThunderboltControlApp.Models
             catch (Exception ex)
             {
                 Logger.LogErr("Error Acquiring event queue: " + ex.Message);
+                // A queue acquired before the failure is released, so a later start acquires again.
+                await _ReleaseEventQueueAsync();
                 throw ex;
             }
         }

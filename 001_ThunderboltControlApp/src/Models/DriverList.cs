@@ -78,12 +78,22 @@ namespace ThunderboltControlApp.Models
         }
 
         /// <summary>
-        /// Async void: an exception from the factory is not observed by the caller.
+        /// Async void, so a failure to open the device or read its API version is logged here and
+        /// no communicator is added.
         /// </summary>
         private async void _OnDriverAddition(object sender, OnDeviceWatcherChangeEventArgs e)
         {
             Logger.LogInfo("Driver added : " + e.Id);
-            var drv = await DriverCommunicatorsFactory.CreateDriverCommunicatorAsync(e.Id, SystemActivated);
+            IDriverCommunicator drv;
+            try
+            {
+                drv = await DriverCommunicatorsFactory.CreateDriverCommunicatorAsync(e.Id, SystemActivated);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogErr($"Failed to create a communicator for the driver with id {e.Id}: {ex.Message}");
+                return;
+            }
             _drivers.Add(drv);
             var addedDrivers = new List<IDriverCommunicator>() { drv };
             Changed?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, addedDrivers));

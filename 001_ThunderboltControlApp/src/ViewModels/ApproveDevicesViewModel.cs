@@ -164,6 +164,11 @@ namespace ThunderboltControlApp.ViewModels
         // Returns list of ApproveDeviceInfo that holds endpoints for a single driver
         private List<ApproveDeviceInfo> _GetAllDevices(IDriverCommunicator drv, drivers_api.TopologyInfo topology)
         {            
+            // A failed topology read gives null: the driver then shows no devices.
+            if (topology == null)
+            {
+                return new List<ApproveDeviceInfo>();
+            }
             // ChoiceEnabled is set before the list is returned, so devices under a rejected parent
             // start out disabled.
             var list = topology.m_endPoints.Select(ep => new ApproveDeviceInfo(drv, ep, _OnApproveSelectionChanged)).ToList();
@@ -173,9 +178,10 @@ namespace ThunderboltControlApp.ViewModels
 
         private void _OnApproveSelectionChanged(ApproveDeviceInfo dev)
         {
-            // The first change to a device always puts it in the list, even if it is a rejection.
-            // Only later changes go through the reject and back-to-initial branches.
-            if (_devicesToApprove.IndexOf(dev) < 0)
+            // The first change to a device puts it in the list unless it is a rejection: a rejection
+            // drops the device and its children, and rejections are collected when the choices are
+            // sent. Later changes go through the reject and back-to-initial branches.
+            if (_devicesToApprove.IndexOf(dev) < 0 && dev.ApproveType != drivers_api.ApprovePciDeviceConnectionData.ApprovalTypes.Rejected)
             {
                 _devicesToApprove.Add(dev);
             }
@@ -233,14 +239,14 @@ namespace ThunderboltControlApp.ViewModels
 
         private static ApproveDeviceInfo _GetParent(IEnumerable<ApproveDeviceInfo> devices, byte[] childRouteString)
         {
-            // A route string of two bytes or fewer has no parent. A parent is the first device
-            // whose route string shares every byte of the child's route string except the last
-            // one.
+            // A route string of two bytes or fewer has no parent. A parent is the device whose
+            // route string is the child's route string without its last byte.
             if (childRouteString.Length <= 2)
             {
                 return null;
             }
             return devices.FirstOrDefault(item =>
+                item.RouteString.Length == childRouteString.Length - 1 &&
                 item.RouteString.Take(childRouteString.Length - 1)
                 .SequenceEqual(childRouteString.Take(childRouteString.Length - 1))
             );

@@ -150,6 +150,7 @@ namespace ThunderboltControlApp.ViewModels
         async void _OnRemoveAllConfirmClick()
         {
             await _RemoveAllFromAcl();
+            RemoveAllChosen = false;
         }
 
         /// <summary>

@@ -203,10 +203,14 @@ namespace ThunderboltControlApp.Views
         public void ApproveChoiceSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ComboBox comboBox = (ComboBox)sender;
+            // A cleared selection (-1), e.g. while the items are refreshed, keeps the current choice.
+            if (comboBox.SelectedIndex < 0)
+            {
+                return;
+            }
             SelectedIndex = comboBox.SelectedIndex;
             // Indexes 0, 1 and 2 must follow the order of the combo box items: once, always, don't
-            // connect. A cleared selection (-1) or any other index throws, after SelectedIndex has
-            // already been updated.
+            // connect. Any other index throws, after SelectedIndex has already been updated.
             switch (comboBox.SelectedIndex)
             {
                 case 0:

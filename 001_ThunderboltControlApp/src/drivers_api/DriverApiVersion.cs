@@ -159,7 +159,7 @@ namespace drivers_api
             byte[] arr = new byte[len];
             IntPtr i = Marshal.AllocHGlobal(len);
             // Copy data from the managed object to the IntPtr.
-            Marshal.StructureToPtr(obj, i, true);
+            Marshal.StructureToPtr(obj, i, false);
             Marshal.Copy(i, arr, 0, len);
             Marshal.FreeHGlobal(i);
             return (arr);
@@ -662,11 +662,11 @@ namespace drivers_api
 
         public sealed override bool _Deserialize( DriverApiInputStream inputStream )
         {
-            // Payload references are cleared so only the one matching the new event is set;
-            // m_firmwareUpdateCompleteInfo is not cleared.
+            // Payload references are cleared so only the one matching the new event is set.
             m_topologyInfo = null;
             m_endPointInfo = null;
             m_interDomainConnectionInfo = null;
+            m_firmwareUpdateCompleteInfo = null;
 
             uint temp = 0;
 
