@@ -24,13 +24,17 @@ namespace ThunderboltControl.Tests.Installer
                 Directory.CreateDirectory(Path.Combine(root, "packages", wix, "tools", "bin"));
             }
 
+            var environment = new Dictionary<string, string>
+            {
+                ["PATH"] = Path.Combine(MonoProgram.RepoRoot, "stubs") + ":" + System.Environment.GetEnvironmentVariable("PATH"),
+            };
             var (exitCode, output) = MonoProgram.Run(MonoProgram.Exe("TbtDchInstallerSharedExample"),
-                new[] { "cat", "setup.msi", "setup.msi", "missing.msi" }, work, temp,
-                new Dictionary<string, string>
-                {
-                    ["PATH"] = Path.Combine(MonoProgram.RepoRoot, "stubs") + ":" + System.Environment.GetEnvironmentVariable("PATH"),
-                });
+                new[] { "cat", "setup.msi", "setup.msi", "missing.msi" }, work, temp, environment);
             var log = MonoProgram.LogFile(temp, "SHARED-EXAMPLE");
+
+            // A tool still running after the 60-second timeout is killed and gives -1.
+            var (_, hungToolOutput) = MonoProgram.Run(MonoProgram.Exe("TbtDchInstallerSharedExample"),
+                new[] { "sleep", "90", "setup.msi" }, work, Directory.CreateDirectory(Path.Combine(root, "temp-hung")).FullName, environment);
             Directory.Delete(root, true);
 
             Assert.Equal(1, exitCode);
@@ -41,6 +45,8 @@ namespace ThunderboltControl.Tests.Installer
             Assert.Contains("Failed to sign missing.msi", output);
             Assert.Contains("Failed to sign missing.msi", log);
             Assert.Contains("Signed setup.msi", log);
+            Assert.Contains("The process is still running after 60000ms. killing it", hungToolOutput);
+            Assert.Contains("Tool exit code: -1", hungToolOutput);
         }
     }
 }

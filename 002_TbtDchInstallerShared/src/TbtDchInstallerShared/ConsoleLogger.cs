@@ -40,8 +40,7 @@ namespace TbtDchInstallerShared
             [CallerLineNumber] int line = 0)
         {
             var shortFilename = _ToShortFileName(filepath);
-            // hh is the 12-hour clock with no AM/PM marker, so 1 PM and 1 AM print the same time.
-            var messageToLog = string.Format("{0}: {1:hh:mm:ss.fff} [{2}@{3}:{4}] {5}",
+            var messageToLog = string.Format("{0}: {1:HH:mm:ss.fff} [{2}@{3}:{4}] {5}",
                 _name, DateTime.Now, member, shortFilename, line, strMessage);
 
             Console.WriteLine(messageToLog);
@@ -73,9 +72,9 @@ namespace TbtDchInstallerShared
 
         private string _GetLogFileName()
         {
-            // Name example: prefix "X" at 14:05:09 gives X_log_<date>_02_05_09.txt; two runs
+            // Name example: prefix "X" at 14:05:09 gives X_log_<date>_14_05_09.txt; two runs
             // within a second write to the same file.
-            return string.Format(@"{0}\{1}_log_{2:yyyy_MM_dd_hh_mm_ss}.txt", Path.GetTempPath(), _name, DateTime.Now);
+            return string.Format(@"{0}\{1}_log_{2:yyyy_MM_dd_HH_mm_ss}.txt", Path.GetTempPath(), _name, DateTime.Now);
         }
 
         private static string _ToShortFileName(string filepath, int nameTokensCnt = 2)

@@ -31,10 +31,9 @@ namespace TbtDchInstallerShared
 
                 process.Start();
                 logger?.Log("Process started");
-                // Stdout is read to the end before waiting, so a full pipe cannot stall the child;
-                // this read blocks until the child closes stdout, so the timeout only starts
-                // counting after that.
-                var out_ = process.StandardOutput.ReadToEnd();
+                // Stdout is read in the background while waiting, so a full pipe cannot stall the
+                // child and a child that never exits is still caught by the timeout.
+                var out_ = process.StandardOutput.ReadToEndAsync();
                 // The wait result is ignored; HasExited below decides which path is taken.
                 process.WaitForExit(timeoutMs);
 
@@ -43,9 +42,9 @@ namespace TbtDchInstallerShared
                     logger?.Log("Finished running process " + fileName + " with args - " + args);
                     logger?.Log("--------------------------------------------------------");
                     logger?.Log("Process output:");
-                    logger?.Log(out_);
+                    logger?.Log(out_.Result);
                     logger?.Log("--------------------------------------------------------");
-                    output = out_;
+                    output = out_.Result;
                     return process.ExitCode;
                 }
 

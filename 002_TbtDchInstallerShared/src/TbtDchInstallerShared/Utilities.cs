@@ -22,10 +22,9 @@ namespace TbtDchInstallerShared
                 throw new DirectoryNotFoundException("Wix binaries aren't found in packages");
             }
 
-            // Picks the highest folder name by ordinal string order, which ranks version parts as
-            // text, e.g. "9" above "10".
+            // Picks the folder with the highest version in its name, e.g. 3.14.1 above 3.9.0.
             return Path.GetFullPath(
-                wrappedWixPackages.OrderByDescending(d => d).ElementAt(0) + @"\tools\bin");
+                wrappedWixPackages.OrderByDescending(d => new Version(Regex.Match(Path.GetFileName(d), @"\d+(\.\d+)+").Value)).ElementAt(0) + @"\tools\bin");
         }
 
         /// <summary>
