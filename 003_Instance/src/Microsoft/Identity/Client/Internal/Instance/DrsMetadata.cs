@@ -15,6 +15,9 @@ namespace Microsoft.Identity.Client.Internal.Instance
 
         [DataMember(Name = "DeviceJoinUrl")]
         public string DeviceJoinUrl { get; set; }
+
+        [DataMember(Name = "PassiveAuthEndpoint")]
+        public System.Uri PassiveAuthEndpoint { get; set; }
     }
 
     /// <summary>
