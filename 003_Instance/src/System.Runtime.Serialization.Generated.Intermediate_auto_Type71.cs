@@ -14,7 +14,7 @@ public static class Type71{public static object ReadArrayOfanyTypeFromJson(Syste
                 if (reader.IsStartElement(itemName, emptyDictionaryString))
                     {
                         context.IncrementItemCount(1);
-                        object item = ((System.Runtime.Serialization.Json.XmlObjectSerializerReadContextComplexJson)context).InternalDeserialize(reader, -3, typeof(object).TypeHandle, "item", "");
+                        object item = context.InternalDeserialize(reader, -3, typeof(object).TypeHandle, "item", "");
                         items = System.Runtime.Serialization.XmlObjectSerializerReadContext.EnsureArraySize(items, count);
                         items[count] = item;
                     }
@@ -42,6 +42,6 @@ public static class Type71{public static object ReadArrayOfanyTypeFromJson(Syste
         object[] result = System.Runtime.Serialization.XmlObjectSerializerReadContext.TrimArraySize(items, count);
         // Registered after trimming so references resolve to the final array, not the buffer.
         context.AddNewObjectWithId(objectId, result);
-        return ((object[])result);
+        return result;
     }
 }

@@ -21,17 +21,9 @@ public static class Type72{public static void WriteArrayOfanyTypeToJson(System.R
                     }
                 else
                     {
-                        object value = element;
-                        if (value == null)
-                            {
-                                context.WriteNull(writer, typeof(object), true);
-                            }
-                        else
-                            {
-                                // Elements whose runtime type is not plain object carry type
-                                // information so they can be read back as that type.
-                                context.InternalSerializeReference(writer, value, value.GetType().TypeHandle.Equals(typeof(object).TypeHandle), false, -3, typeof(object).TypeHandle);
-                            }
+                        // Elements whose runtime type is not plain object carry type
+                        // information so they can be read back as that type.
+                        context.InternalSerializeReference(writer, element, element.GetType().TypeHandle.Equals(typeof(object).TypeHandle), false, -3, typeof(object).TypeHandle);
                     }
                 writer.WriteEndElement();
             }

@@ -21,7 +21,7 @@ public static class Type73{public static void ReadArrayOfanyTypeFromJsonIsGetOnl
                         if (reader.IsStartElement(itemName, emptyDictionaryString))
                             {
                                 context.IncrementItemCount(1);
-                                object item = ((System.Runtime.Serialization.Json.XmlObjectSerializerReadContextComplexJson)context).InternalDeserialize(reader, -3, typeof(object).TypeHandle, "item", "");
+                                object item = context.InternalDeserialize(reader, -3, typeof(object).TypeHandle, "item", "");
                                 // More items than the array's length throws; the item is read
                                 // first so the error comes after consuming it.
                                 if ((length == i))

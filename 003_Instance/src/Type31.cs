@@ -26,12 +26,12 @@ public static class Type31
         // serialization rather than WriteString, so start and end must stay paired around both
         // branches.
         writer.WriteStartElement(memberNames[3], null);
-        string[] tempObj = (string[])objSerialized.ErrorCodes;
+        string[] errorCodes = objSerialized.ErrorCodes;
         // A null list is written as an explicit JSON null rather than being omitted.
-        if (tempObj == null)
+        if (errorCodes == null)
             context.WriteNull(writer, typeof(string[]), true);
         else            
-            context.InternalSerializeReference(writer, tempObj, ((object)tempObj).GetType().TypeHandle.Equals(typeof(string[]).TypeHandle), false, -3, typeof(string[]).TypeHandle);
+            context.InternalSerializeReference(writer, errorCodes, errorCodes.GetType().TypeHandle.Equals(typeof(string[]).TypeHandle), false, -3, typeof(string[]).TypeHandle);
         
         writer.WriteEndElement();
         context.WriteString(writer, objSerialized.ErrorDescription, memberNames[4], null);

@@ -64,7 +64,7 @@ public static class Type35
         string[] array = XmlObjectSerializerReadContext.TrimArraySize<string>(a, i);
         // The trimmed array, not the working buffer, is registered under the id taken before
         // reading, so later references resolve to it.
-        context.AddNewObjectWithId(objectId, (object)array);
-        return (object)array;
+        context.AddNewObjectWithId(objectId, array);
+        return array;
     }
 }

@@ -23,13 +23,13 @@ public static class Type40
         context.AddNewObject(objProgress);
         context.IncrementItemCount(7);
         byte flag = 0;
-        flag |= (byte)1;
-        flag |= (byte)2;
-        flag |= (byte)4;
-        flag |= (byte)8;
-        flag |= (byte)16;
-        flag |= (byte)32;
-        flag |= (byte)64;
+        flag |= 1;
+        flag |= 2;
+        flag |= 4;
+        flag |= 8;
+        flag |= 16;
+        flag |= 32;
+        flag |= 64;
         // Passing the last matched index lets the member lookup try the next expected name first
         // when members arrive in order.
         int jsonMemberIndex = -1;
@@ -182,8 +182,8 @@ public static class Type40
         // The mask is zero, so no member is required and this check never throws; absent members
         // keep their default values.
         if ((flag & 0) != 0)
-            XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers((object)objProgress, memberNames, new byte[1] { flag }, new byte[1]);
-        return (object)objProgress;
+            XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers(objProgress, memberNames, new byte[1] { flag }, new byte[1]);
+        return objProgress;
     }
 
     /// <summary>
@@ -192,8 +192,8 @@ public static class Type40
     /// </summary>
     private static object ReportDuplicateMember(AdfsWebFingerResponse objProgress, XmlDictionaryString[] memberNames, int jsonMemberIndex, byte flag)
     {
-        XmlObjectSerializerReadContextComplexJson.ThrowDuplicateMemberException((object)objProgress, memberNames, jsonMemberIndex);
-        XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers((object)objProgress, memberNames, new byte[1] { flag }, new byte[1]);
-        return (object)objProgress;
+        XmlObjectSerializerReadContextComplexJson.ThrowDuplicateMemberException(objProgress, memberNames, jsonMemberIndex);
+        XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers(objProgress, memberNames, new byte[1] { flag }, new byte[1]);
+        return objProgress;
     }
 }

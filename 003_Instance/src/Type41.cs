@@ -24,11 +24,11 @@ public static class Type41
         context.WriteString(writer, objSerialized.CorrelationId, memberNames[1], null);
         context.WriteString(writer, objSerialized.Error, memberNames[2], null);
         writer.WriteStartElement(memberNames[3], null);
-        string[] tempObj = (string[])objSerialized.ErrorCodes;
-        if (tempObj == null)
+        string[] errorCodes = objSerialized.ErrorCodes;
+        if (errorCodes == null)
             context.WriteNull(writer, typeof(string[]), true);
         else            
-            context.InternalSerializeReference(writer, tempObj, ((object)tempObj).GetType().TypeHandle.Equals(typeof(string[]).TypeHandle), false, -3, typeof(string[]).TypeHandle);
+            context.InternalSerializeReference(writer, errorCodes, errorCodes.GetType().TypeHandle.Equals(typeof(string[]).TypeHandle), false, -3, typeof(string[]).TypeHandle);
         
         writer.WriteEndElement();
         context.WriteString(writer, objSerialized.ErrorDescription, memberNames[4], null);
@@ -45,7 +45,7 @@ public static class Type41
         if (linksObj == null)
             context.WriteNull(writer, typeof(List<LinksList>), true);
         else            
-            context.InternalSerializeReference(writer, linksObj, ((object)linksObj).GetType().TypeHandle.Equals(typeof(List<LinksList>).TypeHandle), false, -3, typeof(List<LinksList>).TypeHandle);
+            context.InternalSerializeReference(writer, linksObj, linksObj.GetType().TypeHandle.Equals(typeof(List<LinksList>).TypeHandle), false, -3, typeof(List<LinksList>).TypeHandle);
         
         writer.WriteEndElement();
         

@@ -49,6 +49,6 @@ public static class Type45
                     throw XmlObjectSerializerReadContext.CreateUnexpectedStateException(XmlNodeType.Element, reader);
             }
         }
-        return (object)objProgress;
+        return objProgress;
     }
 }

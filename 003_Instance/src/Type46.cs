@@ -23,19 +23,18 @@ public static class Type46
         List<LinksList> objSerialized = (List<LinksList>)obj;
         XmlDictionaryString itemName = context.CollectionItemName;
         // The whole list is counted against the item quota before any item is written.
-        context.IncrementCollectionCountGeneric<LinksList>(writer, (ICollection<LinksList>)objSerialized);
+        context.IncrementCollectionCountGeneric<LinksList>(writer, objSerialized);
         List<LinksList>.Enumerator enumerator = objSerialized.GetEnumerator();
         writer.WriteAttributeString(null, "type", "", "array");
         while (enumerator.MoveNext())
         {
             LinksList item = enumerator.Current;
-            writer.WriteStartElement(itemName, (XmlDictionaryString)null);
-            LinksList tempObj = item;
+            writer.WriteStartElement(itemName, null);
             // A null entry is written as JSON null, which keeps the array's length and positions.
-            if (tempObj == null)
+            if (item == null)
                 context.WriteNull(writer, typeof(LinksList), true);
             else                
-                context.InternalSerializeReference(writer, tempObj, ((object)tempObj).GetType().TypeHandle.Equals(typeof(LinksList).TypeHandle), false, -3, typeof(LinksList).TypeHandle);
+                context.InternalSerializeReference(writer, item, item.GetType().TypeHandle.Equals(typeof(LinksList).TypeHandle), false, -3, typeof(LinksList).TypeHandle);
             
             writer.WriteEndElement();
         }

@@ -24,7 +24,7 @@ public static class Type47
         // With no items present nothing is checked, so a null list is accepted for an empty array.
         if (reader.IsStartElement(itemNamespace, itemName))
         {
-            if ((object)objProgress == null)
+            if (objProgress == null)
                 XmlObjectSerializerReadContext.ThrowNullValueReturnedForGetOnlyCollectionException(typeof(List<LinksList>));
             for (int j = 0; j < Int32.MaxValue; j++)
             {

@@ -22,8 +22,8 @@ public static class Type50
         context.AddNewObject(objProgress);
         context.IncrementItemCount(2);
         byte flag = 0;
-        flag |= (byte)1;
-        flag |= (byte)2;
+        flag |= 1;
+        flag |= 2;
         int jsonMemberIndex = -1;
         while (XmlObjectSerializerReadContext.MoveToNextElement(reader))
         {
@@ -83,8 +83,8 @@ public static class Type50
         }
         // The mask is zero, so neither member is required and a missing one stays null.
         if ((flag & 0) != 0)
-            XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers((object)objProgress, memberNames, new byte[1] { flag }, new byte[1]);
-        return (object)objProgress;
+            XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers(objProgress, memberNames, new byte[1] { flag }, new byte[1]);
+        return objProgress;
     }
 
     /// <summary>
@@ -92,8 +92,8 @@ public static class Type50
     /// </summary>
     private static object ReportDuplicateMember(LinksList objProgress, XmlDictionaryString[] memberNames, int jsonMemberIndex, byte flag)
     {
-        XmlObjectSerializerReadContextComplexJson.ThrowDuplicateMemberException((object)objProgress, memberNames, jsonMemberIndex);
-        XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers((object)objProgress, memberNames, new byte[1] { flag }, new byte[1]);
-        return (object)objProgress;
+        XmlObjectSerializerReadContextComplexJson.ThrowDuplicateMemberException(objProgress, memberNames, jsonMemberIndex);
+        XmlObjectSerializerReadContextComplexJson.ThrowMissingRequiredMembers(objProgress, memberNames, new byte[1] { flag }, new byte[1]);
+        return objProgress;
     }
 }
