@@ -115,9 +115,9 @@ namespace InstallPreconditionsChecker
 
         private static bool _IsTbtDchInf(string infPath, string dchBaseInfName)
         {
-            using (var readet = File.OpenText(infPath))
+            using (var reader = File.OpenText(infPath))
             {
-                var infContent = readet.ReadToEnd();
+                var infContent = reader.ReadToEnd();
                 // The name is not escaped, so its dots match any character, and the dot before
                 // "cat" is unescaped too.
                 var tbtHostControllerRegex = new Regex(@"CatalogFile\s*=\s*" + dchBaseInfName + @".cat");
@@ -133,7 +133,7 @@ namespace InstallPreconditionsChecker
 
         private static uint _GetOsBuildVersion()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WindowsVersionRegKey))
             {
                 if (key != null)
                 {

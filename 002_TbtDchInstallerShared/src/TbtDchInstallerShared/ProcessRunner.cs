@@ -33,7 +33,7 @@ namespace TbtDchInstallerShared
                 logger?.Log("Process started");
                 // Stdout is read in the background while waiting, so a full pipe cannot stall the
                 // child and a child that never exits is still caught by the timeout.
-                var out_ = process.StandardOutput.ReadToEndAsync();
+                var outputTask = process.StandardOutput.ReadToEndAsync();
                 // The wait result is ignored; HasExited below decides which path is taken.
                 process.WaitForExit(timeoutMs);
 
@@ -42,9 +42,9 @@ namespace TbtDchInstallerShared
                     logger?.Log("Finished running process " + fileName + " with args - " + args);
                     logger?.Log("--------------------------------------------------------");
                     logger?.Log("Process output:");
-                    logger?.Log(out_.Result);
+                    logger?.Log(outputTask.Result);
                     logger?.Log("--------------------------------------------------------");
-                    output = out_.Result;
+                    output = outputTask.Result;
                     return process.ExitCode;
                 }
 

@@ -55,9 +55,9 @@ namespace TbtDchInstallerShared
 
         public static string GetDriverVersionFromInf(string infPath)
         {
-            using (var readet = File.OpenText(infPath))
+            using (var reader = File.OpenText(infPath))
             {
-                var infContent = readet.ReadToEnd();
+                var infContent = reader.ReadToEnd();
                 var driverVersionRegex = new Regex(@"DriverVer.*,(?<driverVer>\d+\.\d+\.\d+\.\d+)");
                 var versionMatch = driverVersionRegex.Match(infContent);
                 if (!versionMatch.Success)
