@@ -119,15 +119,15 @@ namespace ThunderboltControlApp.Helpers
         {
             // The serialized request must fit in 2 KB; the stream is backed by this fixed array.
             byte[] inBuffer = new byte[2 * 1024];
-            var inInputStream = new DriverApiOutputStream(new MemoryStream(inBuffer));
-            if (objToSend.Serialize(inInputStream) != true)
+            var inOutputStream = new DriverApiOutputStream(new MemoryStream(inBuffer));
+            if (objToSend.Serialize(inOutputStream) != true)
             {
                 throw new Exception("CallIoctlDriverApiWrite: Unable to serialize the object, ioctl - " + ioctl.ToString());
             }
             IBuffer inBufferData = inBuffer.AsBuffer();
             // The buffer length is cut to the bytes actually written, so the driver sees only the
             // serialized data and not the trailing zeros.
-            inBufferData.Length = (uint)inInputStream.GetLength();
+            inBufferData.Length = (uint)inOutputStream.GetLength();
             await dev.SendIOControlAsync(ioctl, inBufferData, null);
         }
 
@@ -202,7 +202,7 @@ namespace ThunderboltControlApp.Helpers
         /// <param name="t"></param>
         /// <param name="outBufSize"></param>
         /// <returns></returns>
-        internal static async Task<O> CallIoctDriverApiReadlSimpleWriteAsync<I, O>(CustomDevice dev, IOControlCode ioctl,
+        internal static async Task<O> CallIoctlDriverApiReadSimpleWriteAsync<I, O>(CustomDevice dev, IOControlCode ioctl,
             I objToSend, CancellationToken t, ulong outBufSize = 8 * 1024) where O : IDriverApiData, new()
         {
             // 8 KB should be enough for driver responses.

@@ -292,7 +292,7 @@ namespace ThunderboltControlApp.Models
                         {
                             // Handlers run synchronously on the loop thread, so a slow handler
                             // delays reading the next event.
-                            _HandleDriverEventAsync(evnt);
+                            _HandleDriverEvent(evnt);
                         }
                     }
 
@@ -365,7 +365,7 @@ namespace ThunderboltControlApp.Models
 
                 drivers_api.AcquireEventsQueueInputData eventQueueInInput = new drivers_api.AcquireEventsQueueInputData();
 
-                eventQueueInInput.queueType = 0;
+                eventQueueInInput.queueType = (uint)drivers_api.EventQueueType.kQueueTypeSubscribe;
 
                 drivers_api.AcquireEventsQueueOutputData eventQueueOutputData =
                      await Utilities.CallIoctlSimpleReadWriteAsync<drivers_api.AcquireEventsQueueInputData, drivers_api.AcquireEventsQueueOutputData>(
@@ -419,7 +419,7 @@ namespace ThunderboltControlApp.Models
 
                 drivers_api.ReleaseEventsQueueInputData eventQueueControllerData = new drivers_api.ReleaseEventsQueueInputData();
 
-                eventQueueControllerData.queueType = 0;
+                eventQueueControllerData.queueType = (uint)drivers_api.EventQueueType.kQueueTypeSubscribe;
                 eventQueueControllerData.uniqueId = _EventQueueUUID;
                 // The id is cleared before the release IOCTL so a failed release still leaves the
                 // monitor marked stopped and a later start can acquire again.
@@ -452,7 +452,7 @@ namespace ThunderboltControlApp.Models
             {
                 /* This can take long time to respond */
                 drivers_api.InvertedCommunicationEventInputData inCEventInput = new drivers_api.InvertedCommunicationEventInputData();
-                inCEventInput.queueType = 0;
+                inCEventInput.queueType = (uint)drivers_api.EventQueueType.kQueueTypeSubscribe;
                 inCEventInput.uniqueId = _EventQueueUUID;
 
                 // This call blocks until the driver reports an event; only the length is returned,
@@ -489,7 +489,7 @@ namespace ThunderboltControlApp.Models
                 drivers_api.DriverEventInputData userInput = new drivers_api.DriverEventInputData();
                 userInput.uniqueId = _EventQueueUUID;
 
-                driverEvent = await Utilities.CallIoctDriverApiReadlSimpleWriteAsync<drivers_api.DriverEventInputData, drivers_api.DriverEvent>(
+                driverEvent = await Utilities.CallIoctlDriverApiReadSimpleWriteAsync<drivers_api.DriverEventInputData, drivers_api.DriverEvent>(
                     _dev, drivers_api.IoctlDefs.RetrieveEventDataIoctl, userInput, _CancelSource.Token, inCEventData.m_eventLength);
             }
             catch (Exception e)
@@ -504,8 +504,7 @@ namespace ThunderboltControlApp.Models
             if (endPointInfo != null)
             {
                 var stringBuilder = new StringBuilder();
-                var array = endPointInfo.m_routeString;
-                foreach (var item in array)
+                foreach (var item in endPointInfo.m_routeString)
                 {
                     stringBuilder.Append(item);
                 }
@@ -520,7 +519,7 @@ namespace ThunderboltControlApp.Models
         /// An event type with no subscribers is logged and dropped; it is not queued for later
         /// subscribers.
         /// </summary>
-        private void _HandleDriverEventAsync(drivers_api.DriverEvent driverEvent)
+        private void _HandleDriverEvent(drivers_api.DriverEvent driverEvent)
         {
             DriverEventArgs args = new DriverEventArgs(driverEvent);
             switch (driverEvent.m_event)

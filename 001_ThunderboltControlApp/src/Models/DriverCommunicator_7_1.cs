@@ -188,7 +188,7 @@ namespace ThunderboltControlApp.Models
                             // then checks cancellation again, and a stopped monitor exits.
                             continue;
                         }
-                        _HandleDriverEventAsync(driverEvent);
+                        _HandleDriverEvent(driverEvent);
                     }
                     // Reached after cancellation of this loop's own source, which is cleared unless
                     // a later start replaced it; the release path uses a null-conditional Cancel
@@ -256,7 +256,7 @@ namespace ThunderboltControlApp.Models
             {
                 Logger.LogInfo("Acquiring Events Queue from Driver");
                 var input = default(drivers_api.AcquireEventsQueueInputData);
-                input.queueType = 0;
+                input.queueType = (uint)drivers_api.EventQueueType.kQueueTypeSubscribe;
                 drivers_api.AcquireEventsQueueOutputData output = await Utilities.CallIoctlSimpleReadWriteAsync<drivers_api.AcquireEventsQueueInputData, drivers_api.AcquireEventsQueueOutputData>(_dev, drivers_api.IoctlDefs.AcquireEventsQueueIoctl, input, _CancelSource.Token);
                 _EventQueueUUID = output.uniqueId;
                 if (_EventQueueUUID == 0)
@@ -299,7 +299,7 @@ namespace ThunderboltControlApp.Models
                 _CancelSource?.Cancel();
                 var inputData = new drivers_api.ReleaseEventsQueueInputData()
                 {
-                    queueType = 0,
+                    queueType = (uint)drivers_api.EventQueueType.kQueueTypeSubscribe,
                     uniqueId = _EventQueueUUID
                 };
                 _EventQueueUUID = 0;
@@ -333,7 +333,7 @@ namespace ThunderboltControlApp.Models
             try
             {
                 var input = default(drivers_api.InvertedCommunicationEventInputData);
-                input.queueType = 0;
+                input.queueType = (uint)drivers_api.EventQueueType.kQueueTypeSubscribe;
                 input.uniqueId = _EventQueueUUID;
                 eventMetaData = await Utilities.CallIoctlSimpleReadWriteAsync<drivers_api.InvertedCommunicationEventInputData, drivers_api.InvertedCommunicationEventData>(_dev, drivers_api.IoctlDefs.WaitForEventIoctl, input, _CancelSource.Token);
             }
@@ -356,9 +356,9 @@ namespace ThunderboltControlApp.Models
             Logger.LogInfo("Event Received from driver " + Id);
             try
             {
-                var input2 = default(drivers_api.DriverEventInputData);
-                input2.uniqueId = _EventQueueUUID;
-                driverEvent = await Utilities.CallIoctDriverApiReadlSimpleWriteAsync<drivers_api.DriverEventInputData, drivers_api.DriverEvent>(_dev, drivers_api.IoctlDefs.RetrieveEventDataIoctl, input2, _CancelSource.Token, eventMetaData.m_eventLength);
+                var retrieveInput = default(drivers_api.DriverEventInputData);
+                retrieveInput.uniqueId = _EventQueueUUID;
+                driverEvent = await Utilities.CallIoctlDriverApiReadSimpleWriteAsync<drivers_api.DriverEventInputData, drivers_api.DriverEvent>(_dev, drivers_api.IoctlDefs.RetrieveEventDataIoctl, retrieveInput, _CancelSource.Token, eventMetaData.m_eventLength);
             }
             catch (Exception ex)
             {
@@ -384,7 +384,7 @@ namespace ThunderboltControlApp.Models
         /// Runs on the monitor thread, so handlers are called there. Connect and disconnect are
         /// reported as TopologyChanged; with no subscriber the event is dropped.
         /// </summary>
-        private void _HandleDriverEventAsync(drivers_api.DriverEvent driverEvent)
+        private void _HandleDriverEvent(drivers_api.DriverEvent driverEvent)
         {
             var driverEventArgs = new DriverEventArgs(driverEvent);
 

@@ -359,11 +359,11 @@ namespace drivers_api
             try
             {
                 UInt64 size = 0;
-                Byte[] datas = ReadVarSizeField(ref size);
+                Byte[] bytes = ReadVarSizeField(ref size);
                 data = false;
-                foreach (Byte expect in datas)
+                foreach (Byte b in bytes)
                 {
-                    if (expect != 0)
+                    if (b != 0)
                     {
                         data = true;
                         return true;
@@ -438,8 +438,8 @@ namespace drivers_api
         private void WriteLength(UInt64 length)
         {
             // TLV for fields within a structure.
-            Byte[] djson = System.BitConverter.GetBytes(length);
-            m_memoryStream.Write(djson, 0, 8);
+            Byte[] lengthBytes = System.BitConverter.GetBytes(length);
+            m_memoryStream.Write(lengthBytes, 0, 8);
         }
 
         public Boolean WriteField(Byte[] bytes)

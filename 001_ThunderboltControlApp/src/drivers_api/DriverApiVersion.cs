@@ -29,8 +29,8 @@ namespace drivers_api
         /// Static and not readonly, so these can be reassigned at run time; because they are
         /// static, Sequential layout leaves them out of the marshalled struct.
         /// </summary>
-        public static uint MAJOR_API_VERSION = (uint)build_tools.BuildDefs.API_MAJOR_VERSION;
-        public static uint MINOR_API_VERSION = (uint)build_tools.BuildDefs.API_MINOR_VERSION;
+        public static uint MAJOR_API_VERSION = build_tools.BuildDefs.API_MAJOR_VERSION;
+        public static uint MINOR_API_VERSION = build_tools.BuildDefs.API_MINOR_VERSION;
     }
 
     public abstract class IDriverApiData
@@ -136,14 +136,14 @@ namespace drivers_api
             // Copies exactly Marshal.SizeOf<T>() bytes from the start of arr; a shorter array
             // makes Marshal.Copy throw and extra bytes are ignored.
             int len = Marshal.SizeOf<T>();
-            IntPtr i = Marshal.AllocHGlobal(len);
+            IntPtr ptr = Marshal.AllocHGlobal(len);
             // Copy data from the byte array to the IntPtr.
-            Marshal.Copy(arr, 0, i, len);
+            Marshal.Copy(arr, 0, ptr, len);
             // If PtrToStructure throws, the FreeHGlobal below is skipped and the unmanaged block
             // is not freed.
-            T var = Marshal.PtrToStructure<T>(i);
-            Marshal.FreeHGlobal(i);
-            return (var);
+            T structure = Marshal.PtrToStructure<T>(ptr);
+            Marshal.FreeHGlobal(ptr);
+            return (structure);
         }
 
         /// <summary>
@@ -157,11 +157,11 @@ namespace drivers_api
 
             int len = Marshal.SizeOf<T>();
             byte[] arr = new byte[len];
-            IntPtr i = Marshal.AllocHGlobal(len);
+            IntPtr ptr = Marshal.AllocHGlobal(len);
             // Copy data from the managed object to the IntPtr.
-            Marshal.StructureToPtr(obj, i, false);
-            Marshal.Copy(i, arr, 0, len);
-            Marshal.FreeHGlobal(i);
+            Marshal.StructureToPtr(obj, ptr, false);
+            Marshal.Copy(ptr, arr, 0, len);
+            Marshal.FreeHGlobal(ptr);
             return (arr);
         }
     }
