@@ -88,7 +88,7 @@ namespace ThunderboltControlApp.Helpers
                 // tracked once.
                 foreach (var drv in drivers.Where(d => !_trackedDrivers.Contains(d)))
                 {
-                    _tracking.AddDriverEventListerners(drv);
+                    _tracking.AddDriverEventListeners(drv);
                     _trackedDrivers.Add(drv);
                     added.Add(drv);
                 }

@@ -13,7 +13,7 @@ namespace ThunderboltControlApp.Helpers
         /// Listener registration is kept separate from the add and remove callbacks, so callers
         /// control the point at which events start flowing.
         /// </summary>
-        void AddDriverEventListerners(IDriverCommunicator drv);
+        void AddDriverEventListeners(IDriverCommunicator drv);
         void RemoveDriverEventListeners(IDriverCommunicator drv);
 
         /// <summary>

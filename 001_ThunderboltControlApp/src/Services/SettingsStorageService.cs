@@ -15,7 +15,7 @@ namespace ThunderboltControlApp.Services
         /// A missing key and a null value both return string.Empty, so callers cannot tell them
         /// from a stored empty string.
         /// </summary>
-        internal string Retreive(string key)
+        internal string Retrieve(string key)
         {
             object val = null;
             _localSettings.Values.TryGetValue(key, out val);

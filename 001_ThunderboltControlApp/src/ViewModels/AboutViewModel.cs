@@ -32,7 +32,7 @@ namespace ThunderboltControlApp.ViewModels
             _approvalIsRequiredCallback = approvalIsRequiredCallback;
         }
 
-        public override void AddDriverEventListerners(IDriverCommunicator drv)
+        public override void AddDriverEventListeners(IDriverCommunicator drv)
         {
             Logger.LogInfo("Adding device listeners for driver: " + drv.Id);
             drv.ApproveDeviceRequired += _ApproveDeviceRequiredHandler;
@@ -164,15 +164,15 @@ namespace ThunderboltControlApp.ViewModels
             {
                 switch (securityLevel)
                 {
-                    case 0:
+                    case drivers_api.SecurityLevelInfo1.SL0:
                         return ResourceExtensions.GetLocalized("SL0-Kernel");
-                    case 1:
+                    case drivers_api.SecurityLevelInfo1.SL1:
                         return ResourceExtensions.GetLocalized("SL1-Kernel");
-                    case 2:
+                    case drivers_api.SecurityLevelInfo1.SL2:
                         return ResourceExtensions.GetLocalized("SL2-Kernel");
-                    case 3:
+                    case drivers_api.SecurityLevelInfo1.SL3:
                         return ResourceExtensions.GetLocalized("SL3");
-                    case 4:
+                    case drivers_api.SecurityLevelInfo1.SL4:
                         return ResourceExtensions.GetLocalized("SL4");
                     default:
                         return ResourceExtensions.GetLocalized("NOT_APPLICABLE");
@@ -181,15 +181,15 @@ namespace ThunderboltControlApp.ViewModels
 
             switch (securityLevel)
             {
-                case 0:
+                case drivers_api.SecurityLevelInfo1.SL0:
                     return ResourceExtensions.GetLocalized("SL0");
-                case 1:
+                case drivers_api.SecurityLevelInfo1.SL1:
                     return ResourceExtensions.GetLocalized("SL1");
-                case 2:
+                case drivers_api.SecurityLevelInfo1.SL2:
                     return ResourceExtensions.GetLocalized("SL2");
-                case 3:
+                case drivers_api.SecurityLevelInfo1.SL3:
                     return ResourceExtensions.GetLocalized("SL3");
-                case 4:
+                case drivers_api.SecurityLevelInfo1.SL4:
                     return ResourceExtensions.GetLocalized("SL4");
                 default:
                     return ResourceExtensions.GetLocalized("NOT_APPLICABLE");

@@ -123,7 +123,7 @@ namespace ThunderboltControlApp.ViewModels
             });
         }
 
-        public override void AddDriverEventListerners(IDriverCommunicator drv)
+        public override void AddDriverEventListeners(IDriverCommunicator drv)
         {
             Logger.LogInfo("Adding device listeners for driver: " + drv.Id);
             drv.ApproveDeviceRequired += _DriverEventHandler;
@@ -188,7 +188,7 @@ namespace ThunderboltControlApp.ViewModels
             else if (dev.ApproveType == drivers_api.ApprovePciDeviceConnectionData.ApprovalTypes.Rejected)
             {
                 // If device was rejected, we need to remove also all the children of this device.
-                _devicesToApprove.RemoveAll(d => _DeviceHasThisAncerstor(d, dev));
+                _devicesToApprove.RemoveAll(d => _DeviceHasThisAncestor(d, dev));
             }
             else if (dev.ApproveType == dev.InitialApproveType)
             {
@@ -201,7 +201,7 @@ namespace ThunderboltControlApp.ViewModels
             _NotifyDevicesToApproveWereChanged();
         }
 
-        private bool _DeviceHasThisAncerstor (ApproveDeviceInfo device, ApproveDeviceInfo ancestor)
+        private bool _DeviceHasThisAncestor (ApproveDeviceInfo device, ApproveDeviceInfo ancestor)
         {
             // A device counts as its own ancestor because its route string is a prefix of itself,
             // so rejecting a device also drops that device from _devicesToApprove. Rejections are
@@ -376,7 +376,7 @@ namespace ThunderboltControlApp.ViewModels
 
         public ApproveDeviceInfo(IDriverCommunicator drv, drivers_api.EndPointInfo ep, System.Action<ApproveDeviceInfo> approveSelectionChangedCallback)
         {
-            _ep = new TbtEndPointWithState(drv, ep.m_vendorName, ep.m_modelName, ep.m_uniqueID, (drivers_api.EndPointInfo.State)(int)ep.m_state, ep.m_routeString);
+            _ep = new TbtEndPointWithState(drv, ep.m_vendorName, ep.m_modelName, ep.m_uniqueID, (drivers_api.EndPointInfo.State)ep.m_state, ep.m_routeString);
             // ToArray keeps a separate copy of the route string for this object.
             RouteString = ep.m_routeString.ToArray();
             ConnectionId = ep.m_ConnectionID;

@@ -76,7 +76,7 @@ namespace ThunderboltControlApp.ViewModels
             }
         }
 
-        public override void AddDriverEventListerners(IDriverCommunicator drv)
+        public override void AddDriverEventListeners(IDriverCommunicator drv)
         {
             Logger.LogInfo($"Adding device listeners for driver: {drv.Id}");
 
@@ -228,7 +228,7 @@ namespace ThunderboltControlApp.ViewModels
                 }
             }
 
-            SelectedDevice = (sender as TbtPortInfo<ITopologyDeviceInfo>).SelectedDevice;
+            SelectedDevice = port.SelectedDevice;
         }
 
         #endregion Live Fields Updaters
@@ -266,7 +266,7 @@ namespace ThunderboltControlApp.ViewModels
             // Links in any other state are left out, so only connected remote hosts are shown.
             foreach (var ic in topology.m_interDomainConnections)
             {
-                if (ic.m_state == 4) // connected
+                if (ic.m_state == (uint)InterDomainConnectionInfo.State.Connected)
                 {
                     var p2p = new P2PTopologyInfo(drv, ic.m_remoteHostName, ic.m_routeString);
 

@@ -80,7 +80,7 @@ namespace ThunderboltControlApp.ViewModels
             _approvalIsRequiredCallback = approvalIsRequiredCallback;
         }
 
-        public sealed override void AddDriverEventListerners(IDriverCommunicator drv)
+        public sealed override void AddDriverEventListeners(IDriverCommunicator drv)
         {
             Logger.LogInfo("Adding device listeners for driver: " + drv.Id);
 

@@ -44,7 +44,7 @@ namespace ThunderboltControlApp.ViewModels
                 {
                     newPortInfo.DeviceWasSelected += _deviceSelectedHandler;
                 }
-                ((ICollection<TbtPortInfo<T>>) TopologyPorts).Add(newPortInfo);
+                TopologyPorts.Add(newPortInfo);
             }
         }
 

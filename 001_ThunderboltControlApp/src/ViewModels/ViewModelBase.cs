@@ -14,7 +14,7 @@ namespace ThunderboltControlApp.ViewModels
 		readonly DriverTracker _drvTracker;
 		readonly IUiDispatcher _uiDispatcher;
 
-		public abstract void AddDriverEventListerners(IDriverCommunicator drv);
+		public abstract void AddDriverEventListeners(IDriverCommunicator drv);
 		public abstract Task OnDriverAddedAsync(IDriverCommunicator drv);
         public abstract Task OnDriverRemovedAsync(IDriverCommunicator drv);
         public abstract void RemoveDriverEventListeners(IDriverCommunicator drv);
