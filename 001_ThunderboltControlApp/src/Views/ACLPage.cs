@@ -137,8 +137,8 @@ namespace ThunderboltControlApp.Views
                 App.CurrentEx.Log($"Getting ACL Info", App.Verbosity.High);
                 await tbtDevice.SendIOControlAsync(IoctlDefs.GetApprovedConnectionsListIoctl, null, inBuf.AsBuffer());
                 DriverApiInputStream inputStream = new DriverApiInputStream(new MemoryStream(inBuf));
-                ApprovedConnectionsList aCLInfo = new ApprovedConnectionsList();
-                if (aCLInfo.Deserialize(inputStream))
+                ApprovedConnectionsList aclInfo = new ApprovedConnectionsList();
+                if (aclInfo.Deserialize(inputStream))
                 {
                     App.CurrentEx.Log($"ACL info de serialization Successful", App.Verbosity.High);
                 }
@@ -168,7 +168,7 @@ namespace ThunderboltControlApp.Views
                 // The list is cleared only after both replies deserialize. On an early return the
                 // previous entries stay in the collection, but both panels remain collapsed.
                 ACLDevices.Clear();
-                foreach (var approvedDevice in aCLInfo.m_approvedConnections)
+                foreach (var approvedDevice in aclInfo.m_approvedConnections)
                 {
                     bool isAttached = false;
                     // Contains goes through EndPointInfo equality. This probe carries only the
@@ -197,7 +197,7 @@ namespace ThunderboltControlApp.Views
                 {
                     ACLEmpty.Visibility = Visibility.Visible;
                 }
-                aCLInfo = null;
+                aclInfo = null;
             }
             catch (Exception ex)
             {
@@ -206,7 +206,7 @@ namespace ThunderboltControlApp.Views
         }
         private async System.Threading.Tasks.Task<bool> RemoveDeviceFromACL(RemoveApprovedConnectionFromAcl deviceToRemove)
         {
-            bool selectionChanged = false;
+            bool requestSent = false;
             try
             {
                 CustomDevice tbtDevice = DeviceList.Current.GetSelectedDevice();
@@ -216,14 +216,14 @@ namespace ThunderboltControlApp.Views
 
                 DriverApiOutputStream outputStream = new DriverApiOutputStream(new MemoryStream(outBuf));
                 deviceToRemove.Serialize(outputStream);
-                Windows.Storage.Streams.IBuffer cbrdBuff = outBuf.AsBuffer();
+                Windows.Storage.Streams.IBuffer inputBuffer = outBuf.AsBuffer();
                 // Trim the buffer to the bytes actually serialized, so the driver receives the
                 // request and not the full 2048-byte array.
-                cbrdBuff.Length = ((uint)outputStream.GetLength());
-                await tbtDevice.SendIOControlAsync(IoctlDefs.RemoveApprovedConnectionIoctl, cbrdBuff, null);
+                inputBuffer.Length = ((uint)outputStream.GetLength());
+                await tbtDevice.SendIOControlAsync(IoctlDefs.RemoveApprovedConnectionIoctl, inputBuffer, null);
                 // True only when the send returned without throwing. False stops the remove-all
                 // loop.
-                selectionChanged = true;
+                requestSent = true;
 
                 App.CurrentEx.Log($"Remove From ACL sent", App.Verbosity.High);
             }
@@ -232,7 +232,7 @@ namespace ThunderboltControlApp.Views
                 App.CurrentEx.Log($"Error Sending Remove Device From ACL: {ex.Message}", App.Verbosity.High);
             }
 
-            return selectionChanged;
+            return requestSent;
         }
 
         private async void RemoveAllFromAcl()

@@ -1,5 +1,7 @@
 #pragma warning disable CS1591, CS0169, CS0649
 
+using System.Runtime.InteropServices.WindowsRuntime;
+
 namespace ThunderboltControlApp.Views
 {
     public sealed class ACLDeviceInfo
@@ -50,7 +52,7 @@ namespace ThunderboltControlApp.Views
             }
             set
             {
-                this._UniqueID = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.ToArray(System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(value));
+                this._UniqueID = value.AsBuffer().ToArray();
             }
         }
     }

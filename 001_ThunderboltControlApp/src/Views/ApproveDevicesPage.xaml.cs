@@ -11,7 +11,7 @@ namespace ThunderboltControlApp.Views
 
         public ApproveDevicesPage()
         {
-            Logger.LogInfo("constructor", ".ctor", "C:\\Users\\builder\\source\\repos\\ThunderboltControlApp\\ThunderboltControlApp\\Views\\ApproveDevicesPage.xaml.cs", 21);
+            Logger.LogInfo("constructor");
             InitializeComponent();
             // The view model receives the page's Dispatcher so its updates to bound properties can
             // be marshalled onto the UI thread that owns this page.

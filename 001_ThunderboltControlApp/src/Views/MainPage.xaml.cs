@@ -91,7 +91,7 @@ namespace ThunderboltControlApp.Views
                 ApproveDevicesUpdating = true;
                 // If the check throws, the next line is skipped and ApproveDevicesUpdating stays
                 // true.
-                var resutl = await CheckTopologyState();
+                await CheckTopologyState();
                 ApproveDevicesUpdating = false;
             }
             catch (Exception err)
@@ -423,7 +423,7 @@ namespace ThunderboltControlApp.Views
             ApproveDevicesPortA.Clear();
             ApproveDevicesPortB.Clear();
 
-            if ( App.HostSecurity == 0 )
+            if ( App.HostSecurity == SecurityLevelInfo1.SL0 )
             {
                 NoApprovalNeededDialog.Visibility = Visibility.Visible;
                 ApproveDevicesNotifications.Visibility = Visibility.Collapsed;

@@ -146,7 +146,7 @@ namespace ThunderboltControlApp.Views
 
                 App.CurrentEx.Log("Getting Topology Info", App.Verbosity.High);
 
-                uint bytesRead = await TBTDevice.SendIOControlAsync(IoctlDefs.GetTBTInfoIoctl, null, outputBuff.AsBuffer());
+                await TBTDevice.SendIOControlAsync(IoctlDefs.GetTBTInfoIoctl, null, outputBuff.AsBuffer());
                 // update topology driver end points 
                 DriverApiInputStream InputStream = new DriverApiInputStream(new MemoryStream(outputBuff));
                 TopologyInfo topologyInfo = new TopologyInfo();
@@ -441,9 +441,7 @@ namespace ThunderboltControlApp.Views
 
                 await TBTDevice.SendIOControlAsync(IoctlDefs.AcquireEventsQueueIoctl, input, outputBuff.AsBuffer());
 
-                AcquireEventsQueueOutputData outobj = new AcquireEventsQueueOutputData();
-
-                outobj = Convert.ByteArrayToStructure<AcquireEventsQueueOutputData>(outputBuff);
+                AcquireEventsQueueOutputData outobj = Convert.ByteArrayToStructure<AcquireEventsQueueOutputData>(outputBuff);
 
                 // A nonzero id is what the event worker and release step treat as an acquired
                 // queue.
@@ -882,23 +880,23 @@ namespace ThunderboltControlApp.Views
 
             foreach (var interd in topologyInfo.m_interDomainConnections)
             {
-                // Only host-to-host links whose state equals 4 are listed. Unlike endpoints, links
+                // Only connected host-to-host links are listed. Unlike endpoints, links
                 // with an unmatched route byte are skipped rather than rejected.
-                if (interd.m_state == 4)
+                if (interd.m_state == (uint)InterDomainConnectionInfo.State.Connected)
                 {
-                    TopologyDeviceInfo epInfo = new TopologyDeviceInfo();
+                    TopologyDeviceInfo deviceInfo = new TopologyDeviceInfo();
 
-                    epInfo.VendorName = interd.m_remoteHostName;
-                    epInfo.ModelName = "";
-                    epInfo.InterDomainConnection = true;
-                    epInfo.SetP2Plogo();
+                    deviceInfo.VendorName = interd.m_remoteHostName;
+                    deviceInfo.ModelName = "";
+                    deviceInfo.InterDomainConnection = true;
+                    deviceInfo.SetP2Plogo();
                     if (interd.m_routeString[1] == 1)
                     {
-                        DevicesPortA.Add(epInfo);
+                        DevicesPortA.Add(deviceInfo);
                     }
                     else if (interd.m_routeString[1] == 3)
                     {
-                        DevicesPortB.Add(epInfo);
+                        DevicesPortB.Add(deviceInfo);
                     }
                 }
             }
