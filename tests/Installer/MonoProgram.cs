@@ -11,11 +11,11 @@ namespace ThunderboltControl.Tests.Installer
     {
         public static readonly string RepoRoot = FindRepoRoot();
 
-        /// <summary>The built exe of a project under 002_TbtDchInstallerShared/src, in the tests' configuration.</summary>
+        /// <summary>The built exe of a project under TbtDchInstallerShared/src, in the tests' configuration.</summary>
         public static string Exe(string project)
         {
             var configuration = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name;
-            return Path.Combine(RepoRoot, "002_TbtDchInstallerShared", "src", project, "bin", configuration, "net48", project + ".exe");
+            return Path.Combine(RepoRoot, "TbtDchInstallerShared", "src", project, "bin", configuration, "net48", project + ".exe");
         }
 
         /// <summary>Runs the exe with TMPDIR/TEMP set to tempDir; returns the exit code (low 8 bits) and the output.</summary>
