@@ -14,7 +14,7 @@
 // it Rejected), remove an approval, and the event queues (acquire, flush = control action 2, wait,
 // retrieve, release). A reply that doesn't fit the output buffer fails with
 // ERROR_INSUFFICIENT_BUFFER. An event goes to each event queue the app holds on the controller at
-// the time; with none it is lost (a test waits for CountEventQueues(id) > 0 before plugging).
+// the time; with none it is lost (a test waits for CountPendingWaits(id) > 0 before plugging).
 //
 // Entry points (all thread-safe; an unknown controller id throws ArgumentException, except in
 // GetController, which gives null):
